@@ -94,7 +94,7 @@ namespace RalvaDor.Services
                 bool wasSeen = state.Seen;
                 if (state.Tick(sw.ElapsedMilliseconds, HasGameWindow(game.Id)))
                 {
-                    log(Str.MonExitShutdown);
+                    log(Strings.MonExitShutdown);
                     game.Kill();
                     // Waits for the process to actually end so the loop doesn't poll a dying
                     // process; cancellation here throws instead of breaking.
@@ -102,7 +102,7 @@ namespace RalvaDor.Services
                     break;
                 }
                 if (!wasSeen && state.Seen)
-                    log(Str.MonGameAttached);
+                    log(Strings.MonGameAttached);
                 // Polling interval of 500 ms; cancelling ct makes this throw
                 // OperationCanceledException out of WatchAsync.
                 await Task.Delay(500, ct);

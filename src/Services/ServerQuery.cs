@@ -41,7 +41,7 @@ public static class ServerQuery
         IPAddress ip = IPAddress.Parse(host);
         using UdpClient? udp = new(AddressFamily.InterNetwork);
         byte[] req = new byte[11];
-        Encoding.ASCII.GetBytes("TSource Engine Query\0").CopyTo(req, 0);
+        Encoding.ASCII.GetBytes("SAMP").CopyTo(req, 0);
         ip.GetAddressBytes().CopyTo(req, 4);   // UDP-query штамп адреса
         req[8] = (byte)port;
         req[9] = (byte)(port >> 8);
