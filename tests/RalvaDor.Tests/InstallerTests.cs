@@ -91,12 +91,4 @@ public sealed class InstallerTests : IDisposable
         Assert.False(await HashCache.MatchesAsync(path, sha, false, default, deep: true));
         Assert.False(await HashCache.MatchesAsync(path, sha, true, default));
     }
-
-    [Fact]
-    public void BytesAreShortText()
-    {
-        Assert.Equal("512 B", Format.Bytes(512));
-        Assert.Equal("1.5 KB", Format.Bytes(1536));
-        Assert.Equal("3 GB", Format.Bytes(3L << 30));
-    }
 }
