@@ -238,7 +238,7 @@ public sealed partial class Installer
     // Empty segments, trailing dots or spaces, and reserved device names are rejected because
     // Windows resolves them differently from how they are written.
     if (string.IsNullOrWhiteSpace(rel) || rel.Contains(':') || rel.IndexOfAny(['\0', '*', '?', '"', '<', '>', '|']) >= 0 ||
-        rel.Replace('\\', '/').Split('/').Any(s => s is "CON" or "PRN" || s.Length == 0 || s.EndsWith(' ') || s.EndsWith('.')))
+        rel.Replace('\\', '/').Split('/').Any(s => Regex.IsMatch(s, @"^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])(\..*)?$", RegexOptions.IgnoreCase) || s.Length == 0 || s.EndsWith(' ') || s.EndsWith('.')))
       throw new InvalidDataException("unsafe_manifest_path:" + rel);
 
     var dest = Path.GetFullPath(Path.Combine(root, rel.Replace('/', '\\')));

@@ -157,7 +157,7 @@ public sealed class MusicCoverService : IAsyncDisposable
             Prune();
             return "data:image/png;base64," + Convert.ToBase64String(png);
         }
-        catch (Exception e) when (e is HttpRequestException or IOException or OperationCanceledException or NotSupportedException or ArgumentException or System.Runtime.InteropServices.COMException or FileFormatException) { return Cache(key); }
+        catch (Exception e) when (e is HttpRequestException or IOException or OperationCanceledException or NotSupportedException or ArgumentException or System.Runtime.InteropServices.COMException or FileFormatException or InvalidDataException) { return Cache(key); }
     }
 
     public static byte[] ToPng(Stream input)

@@ -134,10 +134,10 @@ public static class UiConfigMapper
         }).ToArray();
         ui["news"] = new JsonArray(posts);
 
-        // Attach the configured link whose key matches a post's tag.
+        // A post without its own link takes the configured link whose key matches its tag.
         foreach (var post in ui["news"]!.AsArray())
             if (cfg.Links.TryGetValue(post!["tag"]!.GetValue<string>(), out var tagLink) && !string.IsNullOrWhiteSpace(tagLink))
-                post["link"] = tagLink;
+                post["link"] ??= tagLink;
 
         ui["announcement"] = new JsonObject
         {

@@ -40,7 +40,8 @@ public class LauncherTests
         cfg.News.AddRange([
             new() { Title = "Old", Tag = "Patch", Date = "2026-01-02" },
             new() { Title = "Pinned", Pinned = true, Tag = "other" },
-            new() { Title = "Draft", Published = false }]);
+            new() { Title = "Draft", Published = false },
+            new() { Title = "Own", Tag = "Patch", Url = "https://example.test/own" }]);
         cfg.Links["Patch"] = "https://example.test/patches";
 
         var ui = UiConfigMapper.Build(cfg, Template(), "https://example.test/m.json", Installer.BundledManifestUrl);
@@ -54,10 +55,11 @@ public class LauncherTests
         Assert.Equal("A", (string)banner["title"]!);
         Assert.Equal("https://example.test/a", (string)banner["url"]!);
         var news = ui["news"]!.AsArray();
-        Assert.Equal(["Pinned", "Old"], news.Select(p => (string)p!["title"]!));
+        Assert.Equal(["Pinned", "Old", "Own"], news.Select(p => (string)p!["title"]!));
         Assert.Equal("news", (string)news[0]!["tag"]!);
         Assert.Equal("January 2, 2026", (string)news[1]!["date"]!);
         Assert.Equal("https://example.test/patches", (string)news[1]!["link"]!);
+        Assert.Equal("https://example.test/own", (string)news[2]!["link"]!);
     }
 
     [Theory]
