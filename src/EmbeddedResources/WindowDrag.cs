@@ -88,22 +88,22 @@ internal static class WindowDrag
         if (!_dragging || Math.Abs(mouseX - _dragMouseX) + Math.Abs(mouseY - _dragMouseY) < 3)
             return;
 
-        var mouse_dpi = VisualTreeHelper.GetDpi(w);
+        var dpi = VisualTreeHelper.GetDpi(w);
         if (w.WindowState == WindowState.Maximized)
         {
             w.WindowState = WindowState.Normal;
             // Mouse coordinates are divided by the DPI scale to get device-independent units.
             // Example: at 150% scale, mouseX 900 and Width 800 give Left 600 - 400 = 200.
-            _dragLeft = mouseX / mouse_dpi.DpiScaleX - w.Width / 2.0;
-            _dragTop = mouseY / mouse_dpi.DpiScaleY - 24;
+            _dragLeft = mouseX / dpi.DpiScaleX - w.Width / 2.0;
+            _dragTop = mouseY / dpi.DpiScaleY - 24;
 
             // Rebases the drag origin so the restored window starts under the cursor without a
             // jump.
             _dragMouseX = mouseX;
             _dragMouseY = mouseY;
         }
-        w.Left = _dragLeft + (mouseX - _dragMouseX) / mouse_dpi.DpiScaleX;
-        w.Top = _dragTop + (mouseY - _dragMouseY) / mouse_dpi.DpiScaleY;
+        w.Left = _dragLeft + (mouseX - _dragMouseX) / dpi.DpiScaleX;
+        w.Top = _dragTop + (mouseY - _dragMouseY) / dpi.DpiScaleY;
     }
 
     internal static void EndDrag()
@@ -124,12 +124,12 @@ internal static class WindowDrag
     private struct MonitorInfo
     {
         public int cbSize;
-        public Rect2 rcMonitor;
-        public Rect2 rcWork;
+        public NativeRect rcMonitor;
+        public NativeRect rcWork;
         public uint dwFlags;
     }
 
-    private struct Rect2
+    private struct NativeRect
     {
         public int Left;
         public int Top;
