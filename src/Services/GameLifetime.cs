@@ -15,7 +15,7 @@ namespace RalvaDor.Services
         {
             private const long GraceMs = 8000;
 
-            private long? pg;
+            private long? hiddenSince;
 
             public bool Seen { get; private set; }
 
@@ -29,16 +29,16 @@ namespace RalvaDor.Services
                     Seen = true;
                     // Any sighting clears the pending timer, so a window that reappears within the
                     // grace period resets the countdown fully.
-                    pg = null;
+                    hiddenSince = null;
                 }
-                else if (Seen && pg == null)
+                else if (Seen && hiddenSince == null)
                 {
-                    pg = now;
+                    hiddenSince = now;
                 }
                 // Grace starts at the first missed poll after the window was seen, so with 8000 ms
                 // and now=3000 at first miss, this returns true from now=11000 on; a window that
                 // never appeared never starts the timer.
-                return pg != null && now - pg.Value >= GraceMs;
+                return hiddenSince != null && now - hiddenSince.Value >= GraceMs;
             }
         }
 
@@ -71,8 +71,8 @@ namespace RalvaDor.Services
                         return true;
                 }
 
-                if (cls.ToString().StartsWith("PrismataGDI", System.StringComparison.OrdinalIgnoreCase)
-                 || title.ToString().StartsWith("Prismata", System.StringComparison.OrdinalIgnoreCase))
+                if (cls.ToString().StartsWith("PrismataGDI", StringComparison.OrdinalIgnoreCase)
+                 || title.ToString().StartsWith("Prismata", StringComparison.OrdinalIgnoreCase))
                 {
                     found = true;
                     // Returning false stops EnumWindows early once a match is found.
