@@ -96,9 +96,9 @@ public static class SelfUpdate
         LauncherConfig.LauncherUpdate u, IProgress<double> progress, CancellationToken ct)
     {
         if (!IsNewer(u)) throw new InvalidDataException("not newer");
-        string? dir = Environment.ProcessPath;
-        if (dir is null) throw new InvalidOperationException("no exe path");
-        string tmp = dir + ".new";
+        string? exe = Environment.ProcessPath;
+        if (exe is null) throw new InvalidOperationException("no exe path");
+        string tmp = exe + ".new";
         using (HttpClient hc = new() { Timeout = TimeSpan.FromMinutes(10) })
         using (HttpResponseMessage resp =
                await hc.GetAsync(u.Url, HttpCompletionOption.ResponseHeadersRead, ct))
@@ -107,7 +107,7 @@ public static class SelfUpdate
             // A missing Content-Length becomes 0. Progress is then not reported, but the running
             // byte cap still applies.
             long total = resp.Content.Headers.ContentLength ?? 0, got = 0;
-            if (total > (512L * 1024 * 1024)) throw new InvalidDataException("too big");
+            if (total > 512L * 1024 * 1024) throw new InvalidDataException("too big");
             await using (Stream s = await resp.Content.ReadAsStreamAsync(ct))
             await using (FileStream fs = File.Create(tmp))
             {
@@ -127,10 +127,10 @@ public static class SelfUpdate
         // A file that fails validation is deleted, so a rejected download never reaches Replace.
         try { ValidateFile(tmp, u); }
         catch { File.Delete(tmp); throw; }
-        Replace(dir, tmp);
+        Replace(exe, tmp);
         // The new exe is started at the original path, and then this process exits. The leftover
         // ".old" file is removed by CleanupOld on the next launch.
-        Process.Start(new ProcessStartInfo(dir) { UseShellExecute = false });
+        Process.Start(new ProcessStartInfo(exe) { UseShellExecute = false });
         Environment.Exit(0);
     }
 }
