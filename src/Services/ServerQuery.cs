@@ -39,7 +39,7 @@ public static class ServerQuery
         string host, int port, CancellationToken ct)
     {
         IPAddress ip = IPAddress.Parse(host);
-        using UdpClient? udp = new(AddressFamily.InterNetwork);
+        using UdpClient udp = new(AddressFamily.InterNetwork);
         byte[] req = new byte[11];
         Encoding.ASCII.GetBytes("SAMP").CopyTo(req, 0);
         ip.GetAddressBytes().CopyTo(req, 4);   // UDP-query штамп адреса
