@@ -69,7 +69,7 @@ public static class UiConfigMapper
             var badge = string.IsNullOrWhiteSpace(s.BadgeUrl) ? a.CrownIcon : s.BadgeUrl;
             if (!string.IsNullOrWhiteSpace(badge)) node["badgeUrl"] = badge;
             if (!string.IsNullOrWhiteSpace(s.CoverImage)) node["coverImage"] = s.CoverImage;
-            return (JsonNode)node;
+            return node;
         }).ToArray());
 
         hassleTheme["banners"][0]!["title"] = Clamp(a.WelcomeTitle, 80);
@@ -98,7 +98,7 @@ public static class UiConfigMapper
                     ["position"] = b.Position
                 };
                 if (!string.IsNullOrWhiteSpace(b.Link)) node["url"] = b.Link;
-                return (JsonNode)node;
+                return node;
             }).ToArray());
         // Example: 1 becomes 3 seconds and 120 becomes 60.
         hassleTheme["bannerIntervalSec"] = Math.Clamp(a.BannerIntervalSec, 3, 60);
@@ -130,7 +130,7 @@ public static class UiConfigMapper
                 ["image"] = string.IsNullOrWhiteSpace(n.Image) ? "hassle-logo.png" : n.Image
             };
             if (!string.IsNullOrWhiteSpace(n.Url)) post["link"] = n.Url;
-            return (JsonNode)post;
+            return post;
         }).ToArray();
         ui["news"] = new JsonArray(posts);
 
@@ -151,6 +151,6 @@ public static class UiConfigMapper
     /// <summary>
     /// Cuts by UTF-16 code units, so a surrogate pair at the limit can be split.
     /// </summary>
-    private static string Clamp(string b, int c)
-        => b.Length <= c ? b : b[..c];
+    private static string Clamp(string text, int max)
+        => text.Length <= max ? text : text[..max];
 }
