@@ -190,7 +190,6 @@ public sealed partial class Installer
       throw new IOException($"Not enough free space on {drive.Name}: need {Format.Bytes(total)} more, have only {Format.Bytes(drive.AvailableFreeSpace)}");
 
     var done      = alreadyDone;
-    var total_    = plan.MissingBytes;
     var remaining = plan.Missing.Count;
     var speed     = new SpeedMeter();
     // Largest files go first, so the biggest download never starts last and leaves the other
@@ -219,7 +218,7 @@ public sealed partial class Installer
 
     while (!all.IsCompleted)
     {
-      progress.Report(new Progress(Interlocked.Read(ref done), total_, speed.CurrentRate, remaining, "installing"));
+      progress.Report(new Progress(Interlocked.Read(ref done), plan.MissingBytes, speed.CurrentRate, remaining, "installing"));
       // Progress refreshes every 250 ms at most, and immediately once all workers end.
       await Task.WhenAny(all, Task.Delay(250));
       // Cancels the peers as soon as any worker faults, instead of waiting for each of them to
@@ -227,7 +226,7 @@ public sealed partial class Installer
       if (all.IsFaulted) cts.Cancel();
     }
     await all; // rethrow a worker's failure instead of reporting a half install as done
-    progress.Report(new Progress(total_, total_, 0, 0, "finishing"));
+    progress.Report(new Progress(plan.MissingBytes, plan.MissingBytes, 0, 0, "finishing"));
   }
 
   // ── Safety ───────────────────────────────────────────────────────────────
