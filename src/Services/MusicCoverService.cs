@@ -126,7 +126,7 @@ public sealed class MusicCoverService : IAsyncDisposable
                 using var response = await _http.GetAsync("https://music.lol/api/asset/cover/" + Uri.EscapeDataString(key) + "?size=lg", HttpCompletionOption.ResponseHeadersRead, _cancellation.Token);
                 // Failures are negative-cached for 45 seconds. With the default handler redirects
                 // are not followed, so a 3xx also counts as a failure.
-                if (!response.IsSuccessStatusCode || response.Content.Headers.ContentLength > 4194304 || response.Content.Headers.ContentType?.MediaType?.StartsWith("image/", StringComparison.OrdinalIgnoreCase) != true) return Cache(key);
+                if (!response.IsSuccessStatusCode || response.Content.Headers.ContentLength > 4194304 || response.Content.Headers.ContentType?.MediaType?.StartsWith("image/", StringComparison.OrdinalIgnoreCase) != true) return CacheFailure(key);
                 using var input = await response.Content.ReadAsStreamAsync(_cancellation.Token);
                 using var source = new MemoryStream();
                 var buffer = new byte[32768];
@@ -135,7 +135,7 @@ public sealed class MusicCoverService : IAsyncDisposable
                 {
                     // The 4 MiB cap is enforced while streaming too, because Content-Length can be
                     // absent.
-                    if (source.Length + read > 4194304) return Cache(key);
+                    if (source.Length + read > 4194304) return CacheFailure(key);
                     source.Write(buffer, 0, read);
                 }
                 source.Position = 0;
@@ -157,7 +157,7 @@ public sealed class MusicCoverService : IAsyncDisposable
             Prune();
             return "data:image/png;base64," + Convert.ToBase64String(png);
         }
-        catch (Exception e) when (e is HttpRequestException or IOException or OperationCanceledException or NotSupportedException or ArgumentException or System.Runtime.InteropServices.COMException or FileFormatException or InvalidDataException) { return Cache(key); }
+        catch (Exception e) when (e is HttpRequestException or IOException or OperationCanceledException or NotSupportedException or ArgumentException or System.Runtime.InteropServices.COMException or FileFormatException or InvalidDataException) { return CacheFailure(key); }
     }
 
     public static byte[] ToPng(Stream input)
@@ -178,9 +178,9 @@ public sealed class MusicCoverService : IAsyncDisposable
         return output.ToArray();
     }
 
-    private string? Cache(string address)
+    private string? CacheFailure(string key)
     {
-        _negative[address] = DateTime.UtcNow.AddSeconds(45);
+        _negative[key] = DateTime.UtcNow.AddSeconds(45);
         // Once more than 1024 keys are tracked, all negative entries are dropped at once, so
         // recently failed keys may be retried early.
         if (_negative.Count > 1024) _negative.Clear();
@@ -205,10 +205,10 @@ public sealed class MusicCoverService : IAsyncDisposable
         _http.Dispose();
     }
 
-    private static async Task WriteAsync(NetworkStream stream, int length, string text, CancellationToken token)
+    private static async Task WriteAsync(NetworkStream stream, int status, string text, CancellationToken token)
     {
         var body = Encoding.ASCII.GetBytes(text);
-        var head = Encoding.ASCII.GetBytes($"HTTP/1.1 {length} \r\nContent-Type: text/plain\r\nCache-Control: no-store\r\nAccess-Control-Allow-Origin: *\r\nCross-Origin-Resource-Policy: cross-origin\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n");
+        var head = Encoding.ASCII.GetBytes($"HTTP/1.1 {status} \r\nContent-Type: text/plain\r\nCache-Control: no-store\r\nAccess-Control-Allow-Origin: *\r\nCross-Origin-Resource-Policy: cross-origin\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n");
         await stream.WriteAsync(head, token);
         if (body.Length != 0) await stream.WriteAsync(body, token);
     }
