@@ -91,8 +91,7 @@ namespace RalvaDor
             try
             {
                 Directory.CreateDirectory(Settings.LogsDir);
-                var path = Path.Combine(Settings.LogsDir,
-                    $"{StringTable.GetString17()}");
+                var path = Path.Combine(Settings.LogsDir, StringTable.GetString17());
                 File.AppendAllText(path, $"{StringTable.GetString18()}{DateTime.Now.ToString(StringTable.GetString19())}{StringTable.GetString20()}{ex}{StringTable.GetString21()}");
             }
             catch { /* logging must never throw */ }
